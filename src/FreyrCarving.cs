@@ -72,9 +72,9 @@ namespace FreyrsPrayPal
       // have to be gone before new ones are added below.
       UnityEngine.Object.DestroyImmediate(prefab.GetComponent<MeshRenderer>());
       UnityEngine.Object.DestroyImmediate(prefab.GetComponent<MeshFilter>());
-      foreach (var collider in prefab.GetComponents<Collider>())
+      foreach (var resinCollider in prefab.GetComponents<Collider>())
       {
-        UnityEngine.Object.DestroyImmediate(collider);
+        UnityEngine.Object.DestroyImmediate(resinCollider);
       }
       // Remove the resin's child objects.
       for (var i = prefab.transform.childCount - 1; i >= 0; i--)
