@@ -94,7 +94,7 @@ public sealed class ZNetScene
 
   private static GameObject Child(GameObject parent, string name)
   {
-    var child = new GameObject(name);
+    var child = new GameObject(name) { layer = parent.layer };
     child.transform.parent = parent.transform;
     return child;
   }
