@@ -18,7 +18,7 @@ namespace BepInEx
     public string GUID { get; }
   }
 
-  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Class)]
   public sealed class BepInDependency : Attribute
   {
     public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)

@@ -254,7 +254,6 @@ public static class Heightmap
 {
   public enum Biome
   {
-    None,
     Meadows,
     BlackForest,
     Swamp,
@@ -409,7 +408,6 @@ public static class MessageHud
 {
   public enum MessageType
   {
-    TopLeft,
     Center
   }
 }

@@ -25,7 +25,6 @@ public sealed class ItemDrop : MonoBehaviour
 
     public enum ItemType
     {
-      None,
       Material,
       Consumable,
       OneHandedWeapon

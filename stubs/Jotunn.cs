@@ -29,16 +29,12 @@ namespace Jotunn.Utils
 
   public enum CompatibilityLevel
   {
-    NotEnforced,
     EveryoneMustHaveMod
   }
 
   public enum VersionStrictness
   {
-    None,
-    Major,
-    Minor,
-    Patch
+    Minor
   }
 
   [AttributeUsage(AttributeTargets.Class)]
@@ -79,7 +75,7 @@ namespace Jotunn.Configs
     public string Description;
     public string PieceTable;
     public string Category;
-    public RequirementConfig[] Requirements = new RequirementConfig[0];
+    public RequirementConfig[] Requirements;
   }
 
   public sealed class RequirementConfig
@@ -262,9 +258,9 @@ namespace Jotunn.Managers
 
       public GameObject Target { get; }
 
-      public Quaternion Rotation { get; set; } = Quaternion.identity;
+      public Quaternion Rotation { get; set; }
 
-      public float DistanceMultiplier { get; set; } = 1;
+      public float DistanceMultiplier { get; set; }
     }
   }
 

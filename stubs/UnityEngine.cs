@@ -56,7 +56,6 @@ namespace UnityEngine
     {
       var copy = Copy(original, null);
       copy.transform.position = position;
-      copy.transform.rotation = rotation;
       copy.Wake();
       return copy;
     }
@@ -221,11 +220,6 @@ namespace UnityEngine
       return gameObject.GetComponent<T>();
     }
 
-    public T[] GetComponents<T>()
-    {
-      return gameObject.GetComponents<T>();
-    }
-
     public T GetComponentInChildren<T>()
     {
       return gameObject.GetComponentInChildren<T>();
@@ -243,8 +237,6 @@ namespace UnityEngine
     private Transform m_parent;
 
     public Vector3 position { get; set; }
-
-    public Quaternion rotation { get; set; } = Quaternion.identity;
 
     public Transform parent
     {
@@ -541,14 +533,12 @@ namespace UnityEngine
     public float r;
     public float g;
     public float b;
-    public float a;
 
     public Color(float r, float g, float b)
     {
       this.r = r;
       this.g = g;
       this.b = b;
-      a = 1;
     }
   }
 
