@@ -206,7 +206,7 @@ namespace FreyrsPrayPal
             return IsPaidForToday() && InMood;
         }
 
-        /// <summary>True when a different sanctuary established earlier still holds Thor's influence here.</summary>
+        /// <summary>True when a different sanctuary established earlier still holds Freyr's influence here.</summary>
         public bool IsBlocked()
         {
             if (!m_nview.IsValid() || IsPaidForToday())
@@ -231,7 +231,7 @@ namespace FreyrsPrayPal
             return false;
         }
 
-        /// <summary>True while this sanctuary keeps Thor's influence alive: paid for today, or carrying prayers over one day.</summary>
+        /// <summary>True while this sanctuary keeps Freyr's influence alive: paid for today, or carrying prayers over one day.</summary>
         private bool KeepsRunning()
         {
             if (IsPaidForToday())
@@ -524,7 +524,7 @@ namespace FreyrsPrayPal
     [HarmonyPatch(typeof(WearNTear))]
     internal static class WearNTearPatches
     {
-        /// <summary>A blow delivered to the effigy by a player provokes Thor's wrath.</summary>
+        /// <summary>A blow delivered to the effigy by a player provokes Freyr's wrath.</summary>
         [HarmonyPostfix]
         [HarmonyPatch("RPC_Damage")]
         private static void RPC_Damage(WearNTear __instance, HitData hit)
