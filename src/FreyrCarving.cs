@@ -92,9 +92,8 @@ namespace FreyrsPrayPal
         transform.gameObject.layer = prefab.layer;
       }
       var wood = prayPal.GetComponentsInChildren<MeshRenderer>(true);
-      // The search matches by renderer name, so the idol's body renderer has to keep the name
-      // PrayPal_Body.
-      var idol = Array.Find(wood, renderer => renderer.name == "PrayPal_Body");
+      // The search matches by renderer name, so the idol's body renderer has to keep its name.
+      var idol = Array.Find(wood, renderer => renderer.name == PrayPalPiece.BodyName);
       // Own material, based on the idol's wood.
       var skin = new Material(idol.sharedMaterial) { name = PrefabName + "_Wood" };
       skin.SetTexture("_MainTex", bundle.LoadAsset<Texture2D>(PrefabName + "_Wood"));

@@ -121,7 +121,7 @@ namespace FreyrsPrayPal
                 m_nview.Register(BusyRpc, RPC_Busy);
                 // The eyes renderer is required. Using .material gives this instance its own copy,
                 // so each effigy glows independently.
-                m_glow = System.Array.Find(GetComponentsInChildren<MeshRenderer>(), renderer => renderer.name == "PrayPal_Eyes").material;
+                m_glow = System.Array.Find(GetComponentsInChildren<MeshRenderer>(), renderer => renderer.name == PrayPalPiece.EyesName).material;
                 // Polled every second because the day can change at any time and a blocker may
                 // lapse.
                 InvokeRepeating(nameof(PayForToday), 1f, 1f);

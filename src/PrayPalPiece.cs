@@ -55,9 +55,8 @@ namespace FreyrsPrayPal
             piece.m_icon = RenderManager.Instance.Render(prefab, Quaternion.identity);
 
             Container container = prefab.AddComponent<Container>();
-            // This name has to match PrayPal.BowlName, because IsBowl identifies the offering
-            // container by it.
-            container.m_name = "$piece_praypal";
+            // IsBowl identifies the offering container by this name.
+            container.m_name = PrayPal.BowlName;
             container.m_width = 4;
             container.m_height = 1;
             // The new container borrows its background, privacy and effects from the wood chest.
@@ -78,7 +77,7 @@ namespace FreyrsPrayPal
                 Category = PieceCategories.Misc,
                 Requirements = new[]
                 {
-                    new RequirementConfig("FreyrCarving", 4, 0, true),
+                    new RequirementConfig(FreyrCarving.PrefabName, 4, 0, true),
                     new RequirementConfig("Resin", 10, 0, true)
                 }
             }));
