@@ -10,8 +10,8 @@ namespace FreyrsPrayPal
     public static string GetEventWeather()
     {
       // The raid weather wins whenever it is non-empty. An empty string counts the same as none.
-      var random = RandEventSystem.instance.GetEnvOverride();
-      return !string.IsNullOrEmpty(random) ? random : PersistentEventSystem.instance.GetEnvironmentOverride();
+      var raid = RandEventSystem.instance.GetEnvOverride();
+      return !string.IsNullOrEmpty(raid) ? raid : PersistentEventSystem.instance.GetEnvironmentOverride();
     }
 
     // Outdoors and outside environment zones, an active idol near the local

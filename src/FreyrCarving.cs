@@ -91,11 +91,11 @@ namespace FreyrsPrayPal
       {
         transform.gameObject.layer = prefab.layer;
       }
-      var wood = prayPal.GetComponentsInChildren<MeshRenderer>(true);
+      var renderers = prayPal.GetComponentsInChildren<MeshRenderer>(true);
       // The search matches by renderer name, so the idol's body renderer has to keep its name.
-      var idol = Array.Find(wood, renderer => renderer.name == PrayPalPiece.BodyName);
+      var idolBody = Array.Find(renderers, renderer => renderer.name == PrayPalPiece.BodyName);
       // Own material, based on the idol's wood.
-      var skin = new Material(idol.sharedMaterial) { name = PrefabName + "_Wood" };
+      var skin = new Material(idolBody.sharedMaterial) { name = PrefabName + "_Wood" };
       skin.SetTexture("_MainTex", bundle.LoadAsset<Texture2D>(PrefabName + "_Wood"));
       skin.SetTexture("_BumpMap", bundle.LoadAsset<Texture2D>(PrefabName + "_Wood_Normal"));
       var body = visual.transform.Find(BodyName);

@@ -12,14 +12,14 @@ namespace FreyrsPrayPal
     [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.DropItem))]
     static bool DropItem(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
     {
-      var grid = __instance.GetInventory();
+      var inventory = __instance.GetInventory();
       // onItem is the item already in the target slot. If the drop goes ahead, that item gets
       // swapped back into the source inventory.
-      var onItem = grid.GetItemAt(pos.x, pos.y);
+      var onItem = inventory.GetItemAt(pos.x, pos.y);
       // Into the bowl: offerings only. Out of the bowl onto another item:
       // refused if that item would be swapped into the bowl and is no
       // offering.
-      if (PrayPal.IsBowl(grid) && !PrayPal.IsAcceptedOffering(item)
+      if (PrayPal.IsBowl(inventory) && !PrayPal.IsAcceptedOffering(item)
         || PrayPal.IsBowl(fromInventory) && onItem != null && onItem != item && !PrayPal.IsAcceptedOffering(onItem))
       {
         __result = false;

@@ -159,13 +159,13 @@ namespace FreyrsPrayPal
         public static PrayPal GetActiveAt(Vector3 position)
         {
             PrayPal active = null;
-            foreach (PrayPal pp in s_influencing)
+            foreach (PrayPal prayPal in s_influencing)
             {
                 // When several paid sanctuaries cover the point, the one started earliest wins.
-                if (pp.m_nview.IsValid() && pp.Covers(position) && pp.IsPaidForToday()
-                    && (active == null || pp.StartedBefore(active)))
+                if (prayPal.m_nview.IsValid() && prayPal.Covers(position) && prayPal.IsPaidForToday()
+                    && (active == null || prayPal.StartedBefore(active)))
                 {
-                    active = pp;
+                    active = prayPal;
                 }
             }
 
@@ -529,10 +529,10 @@ namespace FreyrsPrayPal
         [HarmonyPatch("RPC_Damage")]
         private static void RPC_Damage(WearNTear __instance, HitData hit)
         {
-            PrayPal pp = __instance.GetComponent<PrayPal>();
-            if (pp && hit.GetAttacker() is Player attacker)
+            PrayPal prayPal = __instance.GetComponent<PrayPal>();
+            if (prayPal && hit.GetAttacker() is Player attacker)
             {
-                pp.Strike(attacker);
+                prayPal.Strike(attacker);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace FreyrsPrayPal
 
         public static GameObject Register(AssetBundle bundle)
         {
-            Container bowlPrefab = PrefabManager.Instance.GetPrefab("piece_chest_wood").GetComponent<Container>();
+            Container chest = PrefabManager.Instance.GetPrefab("piece_chest_wood").GetComponent<Container>();
 
             GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(PrefabName, "guard_stone");
 
@@ -60,12 +60,12 @@ namespace FreyrsPrayPal
             container.m_width = 4;
             container.m_height = 1;
             // The new container borrows its background, privacy and effects from the wood chest.
-            container.m_bkg = bowlPrefab.m_bkg;
-            container.m_privacy = bowlPrefab.m_privacy;
-            container.m_checkGuardStone = bowlPrefab.m_checkGuardStone;
-            container.m_openEffects = bowlPrefab.m_openEffects;
-            container.m_closeEffects = bowlPrefab.m_closeEffects;
-            container.m_discoverStat = bowlPrefab.m_discoverStat;
+            container.m_bkg = chest.m_bkg;
+            container.m_privacy = chest.m_privacy;
+            container.m_checkGuardStone = chest.m_checkGuardStone;
+            container.m_openEffects = chest.m_openEffects;
+            container.m_closeEffects = chest.m_closeEffects;
+            container.m_discoverStat = chest.m_discoverStat;
 
             prefab.AddComponent<PrayPal>();
 
@@ -112,17 +112,17 @@ namespace FreyrsPrayPal
             wood.SetTexture("_BumpMap", bundle.LoadAsset<Texture2D>("PrayPal_Wood_Normal"));
 
             // The emblem is engraved, not lit.
-            Material carving = CopyMaterial(shared, WardGlowMaterial, EmblemName);
-            carving.SetTexture("_MainTex", bundle.LoadAsset<Texture2D>(EmblemName));
-            carving.SetTexture("_EmissionMap", null);
-            carving.SetColor("_EmissionColor", Color.black);
-            carving.SetTexture("_BumpMap", null);
-            carving.DisableKeyword("_NORMALMAP");
-            carving.DisableKeyword("_EMISSION");
+            Material emblem = CopyMaterial(shared, WardGlowMaterial, EmblemName);
+            emblem.SetTexture("_MainTex", bundle.LoadAsset<Texture2D>(EmblemName));
+            emblem.SetTexture("_EmissionMap", null);
+            emblem.SetColor("_EmissionColor", Color.black);
+            emblem.SetTexture("_BumpMap", null);
+            emblem.DisableKeyword("_NORMALMAP");
+            emblem.DisableKeyword("_EMISSION");
 
-            // The eyes start from the carving, then regain an emission map. PrayPal.UpdateGlow
+            // The eyes start from the emblem, then regain an emission map. PrayPal.UpdateGlow
             // switches emission on at runtime by keyword and colour.
-            Material eyes = new(carving) { name = EyesName };
+            Material eyes = new(emblem) { name = EyesName };
             eyes.SetTexture("_MainTex", bundle.LoadAsset<Texture2D>(EyesName));
             eyes.SetTexture("_EmissionMap", bundle.LoadAsset<Texture2D>("PrayPal_Eyes_Glow"));
 
@@ -137,7 +137,7 @@ namespace FreyrsPrayPal
             // The radius covers the wider of the two horizontal extents, so the capsule encloses
             // the whole body.
             collider.radius = Mathf.Max(bounds.size.x, bounds.size.z) / 2f;
-            idol.transform.Find(EmblemName).GetComponent<MeshRenderer>().sharedMaterial = carving;
+            idol.transform.Find(EmblemName).GetComponent<MeshRenderer>().sharedMaterial = emblem;
             idol.transform.Find(EyesName).GetComponent<MeshRenderer>().sharedMaterial = eyes;
         }
 
