@@ -70,9 +70,9 @@ namespace FreyrsPrayPal
     // Registers the English and German texts in the configured style.
     private static void AddLocalizations()
     {
-      // The wacky dictionary holds the English texts. The Immersive style overwrites only some
-      // keys and keeps the rest wacky.
-      var wacky = new Dictionary<string, string>
+      // The English texts in the wacky style. The Immersive style overwrites only some keys and
+      // keeps the rest wacky.
+      var english = new Dictionary<string, string>
       {
         { "piece_praypal", PluginName },
         { "piece_praypal_description", "A small idol of Freyr. Make an offering, and he may grant you sunny skies." },
@@ -92,7 +92,7 @@ namespace FreyrsPrayPal
         { "msg_praypal_wrath_begins", "Freyr is raising a storm" },
         { "msg_praypal_busy", "Freyr is too busy to rage right now" }
       };
-      var wackyDe = new Dictionary<string, string>
+      var german = new Dictionary<string, string>
       {
         { "piece_praypal", "Freyrs PrayPal" },
         { "piece_praypal_description", "Ein kleiner Götze Freyrs. Bring ein Opfer dar, und er schenkt dir vielleicht sonnigen Himmel." },
@@ -116,34 +116,34 @@ namespace FreyrsPrayPal
       // styles.
       if (Style.Value == TextStyle.Immersive)
       {
-        wacky["piece_praypal"] = "Freyr's Idol";
-        wacky["msg_praypal_unworthy"] = "Freyr deems the offering unworthy";
-        wacky["msg_praypal_sunny_day"] = "Freyr looks kindly upon you today";
-        wacky["msg_praypal_sunny_days"] = "Freyr looks kindly upon you for another {0} days";
-        wacky["msg_praypal_disrespected"] = "Freyr is displeased today";
-        wacky["msg_praypal_wrath"] = "Freyr's wrath rages in the skies today";
-        wacky["msg_praypal_inactive"] = "Freyr is awaiting an offering";
-        wacky["msg_praypal_taken"] = "Freyr already commands the skies nearby";
-        wacky["msg_praypal_noremove"] = "Freyr resists your destructive hammer";
-        wacky["msg_praypal_busy"] = "Freyr spares you this time, his gaze is elsewhere";
-        wackyDe["piece_praypal"] = "Freyrs Idol";
-        wackyDe["msg_praypal_unworthy"] = "Die Opfergabe ist Freyrs unwürdig";
-        wackyDe["msg_praypal_sunny_day"] = "Freyr ist dir heute wohlgesonnen";
-        wackyDe["msg_praypal_sunny_days"] = "Freyr ist dir noch {0} Tage wohlgesonnen";
-        wackyDe["msg_praypal_disrespected"] = "Freyr ist heute ungnädig";
-        wackyDe["msg_praypal_wrath"] = "Freyrs Zorn wütet heute am Himmel";
-        wackyDe["msg_praypal_inactive"] = "Freyr erwartet eine Opfergabe";
-        wackyDe["msg_praypal_taken"] = "Freyr herrscht gerade über einen nahen Himmel";
-        wackyDe["msg_praypal_noremove"] = "Freyr widersteht deinem zerstörenden Hammer";
-        wackyDe["msg_praypal_busy"] = "Freyr verschont dich diesmal, sein Blick ruht anderswo";
+        english["piece_praypal"] = "Freyr's Idol";
+        english["msg_praypal_unworthy"] = "Freyr deems the offering unworthy";
+        english["msg_praypal_sunny_day"] = "Freyr looks kindly upon you today";
+        english["msg_praypal_sunny_days"] = "Freyr looks kindly upon you for another {0} days";
+        english["msg_praypal_disrespected"] = "Freyr is displeased today";
+        english["msg_praypal_wrath"] = "Freyr's wrath rages in the skies today";
+        english["msg_praypal_inactive"] = "Freyr is awaiting an offering";
+        english["msg_praypal_taken"] = "Freyr already commands the skies nearby";
+        english["msg_praypal_noremove"] = "Freyr resists your destructive hammer";
+        english["msg_praypal_busy"] = "Freyr spares you this time, his gaze is elsewhere";
+        german["piece_praypal"] = "Freyrs Idol";
+        german["msg_praypal_unworthy"] = "Die Opfergabe ist Freyrs unwürdig";
+        german["msg_praypal_sunny_day"] = "Freyr ist dir heute wohlgesonnen";
+        german["msg_praypal_sunny_days"] = "Freyr ist dir noch {0} Tage wohlgesonnen";
+        german["msg_praypal_disrespected"] = "Freyr ist heute ungnädig";
+        german["msg_praypal_wrath"] = "Freyrs Zorn wütet heute am Himmel";
+        german["msg_praypal_inactive"] = "Freyr erwartet eine Opfergabe";
+        german["msg_praypal_taken"] = "Freyr herrscht gerade über einen nahen Himmel";
+        german["msg_praypal_noremove"] = "Freyr widersteht deinem zerstörenden Hammer";
+        german["msg_praypal_busy"] = "Freyr verschont dich diesmal, sein Blick ruht anderswo";
       }
       var localization = LocalizationManager.Instance.GetLocalization();
       // AddTranslation takes the language by ref, so the name is kept in a variable and reassigned
       // for German.
       var language = "English";
-      localization.AddTranslation(ref language, wacky);
+      localization.AddTranslation(ref language, english);
       language = "German";
-      localization.AddTranslation(ref language, wackyDe);
+      localization.AddTranslation(ref language, german);
     }
   }
 }
