@@ -138,12 +138,8 @@ namespace FreyrsPrayPal
         german["msg_praypal_busy"] = "Freyr verschont dich diesmal, sein Blick ruht anderswo";
       }
       var localization = LocalizationManager.Instance.GetLocalization();
-      // AddTranslation takes the language by ref, so the name is kept in a variable and reassigned
-      // for German.
-      var language = "English";
-      localization.AddTranslation(ref language, english);
-      language = "German";
-      localization.AddTranslation(ref language, german);
+      localization.AddTranslation("English", english);
+      localization.AddTranslation("German", german);
     }
   }
 }

@@ -145,10 +145,7 @@ namespace FreyrsPrayPal
         {
             // The material is matched by prefix, because loaded material names can carry suffixes.
             // If nothing matches, the copy has no source.
-            Material material = new(System.Array.Find(materials, material => material.name.StartsWith(sourceName)));
-            material.name = name;
-
-            return material;
+            return new(System.Array.Find(materials, material => material.name.StartsWith(sourceName))) { name = name };
         }
     }
 

@@ -137,7 +137,7 @@ namespace Jotunn.Entities
 
   public sealed class CustomLocalization
   {
-    public void AddTranslation(ref string language, Dictionary<string, string> tokenValue)
+    public void AddTranslation(in string language, Dictionary<string, string> tokenValue)
     {
       foreach (var pair in tokenValue)
       {
