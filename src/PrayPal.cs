@@ -313,7 +313,7 @@ namespace FreyrsPrayPal
             return m_nview.IsValid() && m_nview.GetZDO().GetInt(PaidDayKey, int.MinValue) == CurrentDay();
         }
 
-        /// <summary>This sanctuary's weather: the mood while prayed for, otherwise its own clear weather.</summary>
+        /// <summary>This sanctuary's weather: its mood while in one, otherwise its own fair weather.</summary>
         public string CurrentWeather()
         {
             return InMood ? m_nview.GetZDO().GetString(WeatherKey) : m_fairWeather;
